@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+namespace BoneMenuOrganizer;
+/// <summary>
+/// Key and Url default to empty strings when not set.
+/// </summary>
+internal sealed record MenuItemInfo(int Id,string Name,string Author,string ModName){public string Key{get;init;}="";public string Url{get;init;}="";}
+internal sealed record AiGroup(string Name,int[] Ids);
+internal sealed record ModEvidence(int Id,string Url,string Description);
+internal sealed record ResearchResult(IReadOnlyList<AiGroup> Groups,IReadOnlyList<ModEvidence> Evidence);
+internal sealed record Classification(string Category,string Source="",string Description="");
+internal sealed record CustomCategory(string Id,string Name,string ColorName="Cyan");
+/// <summary>
+/// Category and assignment keys match ignoring case, so names differing only in letter case share
+/// one entry. The mode starts alphabetical and card size at 100 percent.
+/// </summary>
+internal sealed class OrganizerSettings{public LayoutMode Mode{get;set;}=LayoutMode.Alphabetical;public bool AiCategories{get;set;}public bool GenerateImages{get;set;}public int CardSizePercent{get;set;}=100;public Dictionary<string,Classification> Categories{get;set;}=new(StringComparer.OrdinalIgnoreCase);public List<string> CustomOrder{get;set;}=[];public List<CustomCategory> CustomCategories{get;set;}=[];public Dictionary<string,string> CustomAssignments{get;set;}=new(StringComparer.OrdinalIgnoreCase);}
