@@ -11,11 +11,8 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using MelonLoader;
-using MelonLoader.Preferences;
 using Il2CppTMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Component = UnityEngine.Component;
 

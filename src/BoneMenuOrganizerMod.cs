@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using BoneLib.BoneMenu;
 using BoneLib.BoneMenu.UI;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;

@@ -50,7 +50,7 @@ internal static class CategoryColors
         };
     }
 
-    // "Name  N mods" label with inline size/color markup.
-    internal static string CategoryLabel(string name, int count)
-        => $"{name}  <size=80%><color=#D3D8DF>{count} {(count == 1 ? "mod" : "mods")}</color></size>";
+    // "Name  N mods" label with inline size/color markup; without counts, the plain name.
+    internal static string CategoryLabel(string name, int count, bool showCount)
+        => !showCount ? name : $"{name}  <size=80%><color=#D3D8DF>{count} {(count == 1 ? "mod" : "mods")}</color></size>";
 }

@@ -6,10 +6,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace BoneMenuOrganizer
