@@ -35,7 +35,6 @@ namespace MelonLoader
             public Instance(string name) => _name = name;
             public void Msg(string text) => Console.WriteLine($"[{_name}] {text}");
             public void Warning(string text) => Console.WriteLine($"[{_name}] [Warning] {text}");
-            public void Error(string text) => Console.WriteLine($"[{_name}] [Error] {text}");
         }
     }
 

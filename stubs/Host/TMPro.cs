@@ -7,9 +7,9 @@ namespace Il2CppTMPro;
 
 public sealed class TMP_FontAsset : UnityEngine.Object { }
 
-public enum TextAlignmentOptions { Left = 257, Center = 514, Right = 516 }
+public enum TextAlignmentOptions { Center = 514 }
 
-public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+public enum TextOverflowModes { Overflow, Ellipsis }
 
 public sealed class TextMeshProUGUI : MaskableGraphic
 {
@@ -22,6 +22,6 @@ public sealed class TextMeshProUGUI : MaskableGraphic
     public bool enableAutoSizing { get; set; }
     public bool enableWordWrapping { get; set; } = true;
     public bool richText { get; set; } = true;
-    public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
+    public TextAlignmentOptions alignment { get; set; }
     public TextOverflowModes overflowMode { get; set; }
 }

@@ -32,13 +32,13 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
         public float fadeDuration;
     }
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None = 0 }
         public Mode mode;
     }
 
@@ -48,7 +48,6 @@ namespace UnityEngine.UI
         {
             private readonly List<Action> _listeners = new();
             public void AddListener(Action action) => _listeners.Add(action);
-            public void RemoveAllListeners() => _listeners.Clear();
             public void Invoke() { foreach (var listener in _listeners.ToArray()) listener(); }
         }
 

@@ -10,9 +10,6 @@ public struct Vector2 : IEquatable<Vector2>
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
-    public static Vector2 one => new(1, 1);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
     public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
     public bool Equals(Vector2 other) => x == other.x && y == other.y;
@@ -26,7 +23,6 @@ public struct Vector3
     public float x, y, z;
     public Vector3(float x, float y, float z = 0) { this.x = x; this.y = y; this.z = z; }
     public static Vector3 one => new(1, 1, 1);
-    public static Vector3 zero => new(0, 0, 0);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -43,7 +39,6 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1, 1);
-    public static Color clear => new(0, 0, 0, 0);
     public override string ToString() => $"RGBA({r:0.00}, {g:0.00}, {b:0.00}, {a:0.00})";
 }
 
@@ -86,7 +81,7 @@ public static class GUIUtility
 
 public static class LayerMask
 {
-    public static int NameToLayer(string name) => name switch { "Default" => 0, "UI" => 5, _ => -1 };
+    public static int NameToLayer(string name) => name == "UI" ? 5 : -1;
 }
 
 public class Object
@@ -107,7 +102,6 @@ public sealed class GameObject : Object
     private bool _active = true;
     public int layer { get; set; }
     public Transform transform { get; }
-    public GameObject gameObject => this;
 
     public GameObject(string name) : this(name, Array.Empty<Type>()) { }
 
@@ -195,7 +189,7 @@ public class Transform : Component
     }
 
     /// <summary>Where this transform's origin sits in its parent's space.</summary>
-    internal virtual Vector3 LocalOrigin => Vector3.zero;
+    internal virtual Vector3 LocalOrigin => new Vector3(0, 0, 0);
 
     public Vector3 TransformPoint(Vector3 point)
     {
@@ -257,7 +251,7 @@ public class Material : Object { }
 
 public enum TextureFormat { RGBA32 = 4 }
 
-public enum FilterMode { Point, Bilinear }
+public enum FilterMode { Bilinear = 1 }
 
 public enum TextureWrapMode { Repeat, Clamp }
 
@@ -281,7 +275,6 @@ public sealed class Texture2D : Object
     }
 
     public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-    public Color GetPixel(int x, int y) => _pixels[y * width + x];
     public void Apply() { }
 
     /// <summary>Reads the size from a PNG or JPEG header; returns false for anything else.</summary>
@@ -324,7 +317,7 @@ public static class ImageConversion
     public static bool LoadImage(this Texture2D texture, byte[] data) => texture.Load(data);
 }
 
-public enum SpriteMeshType { FullRect, Tight }
+public enum SpriteMeshType { FullRect }
 
 public sealed class Sprite : Object
 {

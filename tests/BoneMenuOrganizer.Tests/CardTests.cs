@@ -81,6 +81,8 @@ public sealed class CardTests
             play.Do("click Interface & Tools");
             Until(play, () => Pictures(play).All(p => p.texture?.width == 128));
             Assert.Equal(0, web.ImageRequests);
+            play.Do("click Sidebar.Status");
+            Assert.Contains("Package icons: 2 found, 0 failed. Covers: 10 drawn", Menu.OpenDialog.Message);
         }
 
         Environment.SetEnvironmentVariable("OPENAI_API_KEY", "test-key");

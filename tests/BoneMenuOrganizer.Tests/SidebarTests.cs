@@ -10,6 +10,8 @@ public sealed class SidebarTests
     private static string CustomSettings(string categories = "[]")
         => $$"""{"Mode":4,"CustomCategories":{{categories}}}""";
 
+    private static Image Fill(Play play, string button) => play.Host.Buttons().Single(b => b.gameObject.name == "Sidebar." + button).GetComponent<Image>();
+
     private static Action<string> Settings(string json) => data =>
     {
         Directory.CreateDirectory(data);
@@ -21,6 +23,8 @@ public sealed class SidebarTests
     {
         using var play = new Play();
         play.Do("click ABC", "select 2");
+        Assert.NotEqual(Fill(play, "Creator").color, Fill(play, "ABC").color);
+        Assert.Equal(Fill(play, "Creator").color, Fill(play, "Settings").color);
         Assert.Equal(["Fusion"], play.Rows);
         play.Do("select 1");
         Assert.Equal(["Fusion", "Fusion Spawn Menu"], play.Rows);
@@ -145,7 +149,9 @@ public sealed class SidebarTests
         Assert.Equal("9", play.Setting("CardsPerPage"));
         Assert.Equal("Bonelib Organization settings", play.Current.Name);
 
+        Assert.NotNull(Fill(play, "ABC").sprite);
         play.Do("select 5", "set 1 false", "set 2 false", "set 3 true", "set 4 false");
+        Assert.Null(Fill(play, "ABC").sprite);
         Assert.Equal("Display options", play.Current.Name);
         Assert.Equal(["false", "false", "true", "false"], new[] { "RoundedBoxes", "ShowModCounts", "ShowCreatorNames", "RememberCategoryPage" }.Select(play.Setting));
 
