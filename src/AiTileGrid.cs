@@ -438,7 +438,7 @@ internal sealed class AiTileGrid : IDisposable
 
     private static Color WithAlpha(Color color, float alpha) => new(color.r, color.g, color.b, alpha);
 
-    private static RectTransform Rect(Transform parent, string name, float x, float y, float w, float h)
+    internal static RectTransform Rect(Transform parent, string name, float x, float y, float w, float h)
     {
         // The new object takes its parent's layer. Anchor and pivot are top-left, and y is passed
         // as a downward distance, hence -y.
@@ -458,7 +458,7 @@ internal sealed class AiTileGrid : IDisposable
         return image;
     }
 
-    private static TextMeshProUGUI Label(Transform parent, TextMeshProUGUI reference, string value, float x, float y, float w, float h, float size, Color color)
+    internal static TextMeshProUGUI Label(Transform parent, TextMeshProUGUI reference, string value, float x, float y, float w, float h, float size, Color color)
     {
         TextMeshProUGUI label = Rect(parent, "Label", x, y, w, h).gameObject.AddComponent<TextMeshProUGUI>();
         label.font = reference.font;

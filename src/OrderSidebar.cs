@@ -1,6 +1,5 @@
 using BoneLib.BoneMenu;
 using BoneLib.BoneMenu.UI;
-using Il2CppInterop.Runtime;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -126,7 +125,8 @@ internal sealed class OrderSidebar : IDisposable
         _editCategories = _buttons[6];
         _addModButton = _buttons[7];
         _status = _buttons[8];
-        _status.Label.fontSize = 13;
+        _status.Label.fontSize = _status.Label.fontSizeMax = 13;
+        _status.Label.fontSizeMin = 10;
         _status.Label.enableWordWrapping = true;
     }
 
@@ -149,19 +149,7 @@ internal sealed class OrderSidebar : IDisposable
         frame.fillCenter = false;
         frame.raycastTarget = false;
         frame.color = new Color(0.76f, 0.79f, 0.78f, 0.68f);
-        TextMeshProUGUI label = Rect(rect, "Label", width - 10, height).gameObject.AddComponent<TextMeshProUGUI>();
-        label.rectTransform.anchoredPosition = new Vector2(5, 0);
-        label.font = _reference.font;
-        label.fontSharedMaterial = _reference.fontSharedMaterial;
-        label.fontSize = 17;
-        label.enableAutoSizing = true;
-        label.fontSizeMin = 10;
-        label.fontSizeMax = 17;
-        label.alignment = TextAlignmentOptions.Center;
-        label.color = Text;
-        label.richText = false;
-        label.raycastTarget = false;
-        label.text = text;
+        TextMeshProUGUI label = AiTileGrid.Label(rect, _reference, text, 5, 0, width - 10, height, 17, Text);
         Button button = rect.gameObject.AddComponent<Button>();
         button.targetGraphic = fill;
         button.navigation = new Navigation { mode = Navigation.Mode.None };
@@ -182,14 +170,7 @@ internal sealed class OrderSidebar : IDisposable
         control.Frame.sprite = _sprites.Frame(rounded);
     }
 
-    private static RectTransform Rect(Transform parent, string name, float width, float height)
-    {
-        RectTransform rect = new GameObject(name, new[] { Il2CppType.Of<RectTransform>() }) { layer = parent.gameObject.layer }.GetComponent<RectTransform>();
-        rect.SetParent(parent, false);
-        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0, 1);
-        rect.sizeDelta = new Vector2(width, height);
-        return rect;
-    }
+    private static RectTransform Rect(Transform parent, string name, float width, float height) => AiTileGrid.Rect(parent, name, 0, 0, width, height);
 
     private void Clear()
     {
