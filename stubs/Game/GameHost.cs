@@ -173,7 +173,10 @@ public sealed class GameHost
 
     /// <summary>The visible buttons outside the cards: the sidebar's.</summary>
     public IEnumerable<Button> Buttons()
-        => Panel.gameObject.GetComponentsInChildren<Button>().Where(b => !Cards().Any(c => b.transform.parent == c));
+    {
+        var cards = Cards().ToHashSet();
+        return Panel.gameObject.GetComponentsInChildren<Button>().Where(b => !cards.Contains(b.transform.parent)).ToArray();
+    }
 
     public static string Text(Transform item)
         => string.Join(" | ", item.gameObject.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text.Replace("\n", " / ")).Where(t => t.Length > 0));
