@@ -68,6 +68,7 @@ public sealed class HostTests
         Assert.Contains("\"Source\":\"\"", categories);
         string cache = File.ReadAllText(Path.Combine(play.Data, "research-cache.json"));
         Assert.Contains("Sound Lab|Music Player|musicplayer", cache);
+        Assert.Contains("\"ModName\": \"Music Player\"", cache);
         Assert.True(File.Exists(Path.Combine(play.Data, "research-cache.json.bak")));
     }
 
