@@ -1,5 +1,3 @@
-using BoneLib.BoneMenu;
-using MelonLoader;
 using UnityEngine;
 
 namespace BoneMenuOrganizer;

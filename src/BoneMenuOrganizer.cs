@@ -1,20 +1,6 @@
-using System.Collections.Concurrent;
-using System.Collections;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Linq.Expressions;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using BoneLib;
 using BoneLib.BoneMenu;
-using HarmonyLib;
-using MelonLoader;
-using Il2CppTMPro;
 using UnityEngine;
-using UnityEngine.UI;
-using Component = UnityEngine.Component;
 
 namespace BoneMenuOrganizer;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using UnityEngine;
 using Color = UnityEngine.Color;
 
 namespace BoneMenuOrganizer;

@@ -1,14 +1,5 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Il2CppInterop.Runtime;
-using MelonLoader;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace BoneMenuOrganizer
 {
