@@ -197,8 +197,8 @@ internal sealed class ResearchCache
     internal void ImportLegacy(IReadOnlyDictionary<string, Classification> categories)
     {
         foreach (var pair in categories)
-            if (pair.Key.Split('|', 3) is [var author, var name, var mod] && Valid(pair.Value) && !_data.Mods.Any(m => m.Key.Equals(pair.Key, StringComparison.OrdinalIgnoreCase)))
-                Remember(new MenuItemInfo(0, mod, author, name) { Key = pair.Key }, pair.Value);
+            if (pair.Key.Split('|', 3) is [var author, var modName, var label] && Valid(pair.Value) && !_data.Mods.Any(m => m.Key.Equals(pair.Key, StringComparison.OrdinalIgnoreCase)))
+                Remember(new MenuItemInfo(0, label, author, modName) { Key = pair.Key }, pair.Value);
     }
 
     internal int Restore(IEnumerable<MenuItemInfo> items, IDictionary<string, Classification> categories)
