@@ -24,11 +24,11 @@ internal sealed class OrganizedMenu : IDisposable
 
     public OrganizedMenu(Page originalRoot, IReadOnlyList<MenuEntry> entries, OrganizerSettings settings)
     {
-        var everyPage = OrganizerLogic.CardPageSize(settings.CardsPerPage);
+        var cardsPerPage = OrganizerLogic.CardPageSize(settings.CardsPerPage);
         // AI mode pages folders by the card grid size. Other modes use 10 rows per page.
-        _folderPageCapacity = settings.Mode == LayoutMode.Ai ? everyPage : 10;
+        _folderPageCapacity = settings.Mode == LayoutMode.Ai ? cardsPerPage : 10;
         Root = new Page(originalRoot.Name, originalRoot.Color,
-            settings.Mode == LayoutMode.Ai ? everyPage :
+            settings.Mode == LayoutMode.Ai ? cardsPerPage :
             settings.Mode == LayoutMode.Custom ? 10 : 0);
         Root.BackgroundOpacity = 0.98f;
         _pages.Add(Root);
@@ -126,8 +126,8 @@ internal sealed class OrganizedMenu : IDisposable
                         _parents.TryAdd(item.Target, source);
                         if (settings.Mode == LayoutMode.Ai)
                             AiTiles.Add(alias, new AiTileRow(alias, item.Info.Name, category.Color, item, false, 0));
-                        if (settings.Categories.TryGetValue(item.Info.Key, out var def) && def.Source.Length > 0)
-                            alias.SetTooltip($"{def.Description}\nSource: {def.Source}");
+                        if (settings.Categories.TryGetValue(item.Info.Key, out var classification) && classification.Source.Length > 0)
+                            alias.SetTooltip($"{classification.Description}\nSource: {classification.Source}");
                     }
                     else
                     {
@@ -170,15 +170,15 @@ internal sealed class OrganizedMenu : IDisposable
     {
         if (page == null || !Contains(page))
             return null;
-        var child = LogicalPage(page);
+        var logical = LogicalPage(page);
         var path = new List<string>();
         // The path holds names below Root, outermost first. Root itself is never stored.
-        for (var node = child; node != Root && node != null; node = node.Parent)
+        for (var node = logical; node != Root && node != null; node = node.Parent)
             path.Add(node.Name);
         path.Reverse();
         // Number 0 is the logical page itself and n is its IndexPages[n-1], matching
         // PageNumberForElement.
-        return new MenuLocation(path.ToArray(), page.IsIndexedChild ? child.CurrentIndexPage + 1 : 0);
+        return new MenuLocation(path.ToArray(), page.IsIndexedChild ? logical.CurrentIndexPage + 1 : 0);
     }
 
     internal void OpenLocation(MenuLocation location)
@@ -284,10 +284,10 @@ internal sealed class OrganizedMenu : IDisposable
                 var (author, modName) = owner != null
                     ? (owner.Info.Author, owner.Info.Name)
                     : OrganizerLogic.FindOwner(label, registered.Select(m => (m.Info.Name, m.Info.Author)));
-                var author2 = string.IsNullOrWhiteSpace(author) ? "Unknown creator" : author;
+                var creator = string.IsNullOrWhiteSpace(author) ? "Unknown creator" : author;
                 // An example key is "Unknown creator|" + modName + "|" + the normalized label.
-                var key = author2 + "|" + modName + "|" + OrganizerLogic.Normalize(label);
-                var info = new MenuItemInfo(entries.Count, label, author2, modName)
+                var key = creator + "|" + modName + "|" + OrganizerLogic.Normalize(label);
+                var info = new MenuItemInfo(entries.Count, label, creator, modName)
                 {
                     Key = key,
                     Url = owner?.Info.DownloadLink ?? ""
