@@ -159,7 +159,7 @@ internal sealed class AiTileGrid : IDisposable
         TextMeshProUGUI? reference = _reference;
         if (scroll is null || reference is null || _grid is null) return;
         _menu = menu; _view = view; _page = page;
-        _viewport = viewport; _scroll = scroll;
+        _viewport = viewport;
         if (scroll.content != _grid) _nativeContent = scroll.content;
         _width = viewport.rect.width; _height = viewport.rect.height;
         _sizePercent = sizePercent; _cardsPerPage = cardsPerPage;
@@ -175,18 +175,18 @@ internal sealed class AiTileGrid : IDisposable
         // of the height after 28-unit top and bottom margins. It is then scaled by sizePercent.
         // Example: viewport 900x600, 4 columns, 90%: min(210, (840-42)/4=199.5, (600-56)/3≈181.3)
         // * 0.9 ≈ 163.2.
-        float width = Math.Min(
+        float side = Math.Min(
             210f,
             Math.Min(
                 (maximumCardSpace - (columns - 1) * 14f) / columns,
                 (_height - 28f - 28f) / 3f)) * sizePercent / 100f;
         // Below 80 units the cards are dropped and the native list comes back.
-        if (width < 80f) { Suspend(); return; }
+        if (side < 80f) { Suspend(); return; }
 
         int elements = page.Elements.Count;
-        // Ceiling division, so "pages" counts rows here: 10 elements in 4 columns gives 3.
-        int pages = (elements + columns - 1) / columns;
-        float contentHeight = pages * width + Math.Max(0, pages - 1) * 14f;
+        // Ceiling division: 10 elements in 4 columns gives 3 rows.
+        int rows = (elements + columns - 1) / columns;
+        float contentHeight = rows * side + Math.Max(0, rows - 1) * 14f;
         _grid.sizeDelta = new Vector2(_width, _height);
         _grid.anchoredPosition = Vector2.zero;
         // Centers the rows vertically. This goes negative when the rows are taller than the
@@ -197,11 +197,11 @@ internal sealed class AiTileGrid : IDisposable
             AiTileRow row = view.AiTiles[page.Elements[i]];
             int rowIndex = i / columns;
             int itemsInRow = Math.Min(columns, elements - rowIndex * columns);
-            float rowWidth = itemsInRow * width + (itemsInRow - 1) * 14f;
+            float rowWidth = itemsInRow * side + (itemsInRow - 1) * 14f;
             // A short last row is centered. With 4 columns and 10 elements, the third row holds 2
             // cards.
-            float x = sideMargin + (maximumCardSpace - rowWidth) * 0.5f + i % columns * (width + 14f);
-            float y = top + rowIndex * (width + 14f);
+            float x = sideMargin + (maximumCardSpace - rowWidth) * 0.5f + i % columns * (side + 14f);
+            float y = top + rowIndex * (side + 14f);
             // Tiles are always built at side 210 and reused across pages. Bind refreshes their
             // content, and localScale below sets the real size, so inner layout numbers stay in
             // 210-unit space.
@@ -209,7 +209,7 @@ internal sealed class AiTileGrid : IDisposable
             Tile tile = _tiles[i];
             Bind(tile, row);
             tile.Rect.anchoredPosition = new Vector2(x, -y);
-            tile.Rect.localScale = Vector3.one * (width / 210f);
+            tile.Rect.localScale = Vector3.one * (side / 210f);
             tile.Rect.gameObject.SetActive(true);
         }
         for (int i = elements; i < _tiles.Count; i++)
