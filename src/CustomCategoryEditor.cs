@@ -23,7 +23,7 @@ internal sealed class CustomCategoryEditor
         FunctionElement? colorChoice = null;
         colorChoice = page.CreateFunction("New category color: Cyan", CategoryColors.Get("Cyan"), () =>
         {
-            // Wraps around: with a five-color palette, index 4 steps back to 0.
+            // Wraps around: with the ten-color palette, index 9 steps back to 0.
             colorIndex = (colorIndex + 1) % CategoryColors.Palette.Length;
             var next = CategoryColors.Palette[colorIndex];
             colorChoice!.ElementName = "New category color: " + next.Name;
